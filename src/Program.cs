@@ -175,7 +175,7 @@ namespace Uninstaller
                     File.Delete(pathDesktop);
             }
             catch (Exception)
-            { Console.WriteLine("pathStartup kısayolu işlemi yapılamadı"); }
+            { Console.WriteLine("pathDesktop kısayolu işlemi yapılamadı"); }
 
             try
             {
