@@ -118,7 +118,7 @@ namespace Uninstaller
 
         static void RegeditAyarlarniSil()
         {
-            streamWriter.WriteLine(@"REG DELETE ""\HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Run\Kolay Asistan"" /F");
+            streamWriter.WriteLine(@"REG DELETE ""HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Run"" /v ""Kolay Asistan"" /F");
 
             try
             {
@@ -135,7 +135,7 @@ namespace Uninstaller
             catch (Exception)
             { Console.WriteLine("RegeditAyarlarniSil-1 işlemi yapılamadı"); }
 
-            streamWriter.WriteLine(@"REG DELETE ""\HKEY_CURRENT_USER\SOFTWARE\Microsoft\Windows\CurrentVersion\Run\Kolay Asistan"" /F");
+            streamWriter.WriteLine(@"REG DELETE ""HKEY_CURRENT_USER\SOFTWARE\Microsoft\Windows\CurrentVersion\Run"" /v ""Kolay Asistan"" /F");
 
             try
             {
@@ -205,6 +205,7 @@ namespace Uninstaller
                     RegistryKey subkey = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + keyName);
                     string displayName = Convert.ToString(subkey.GetValue("DisplayName"));
                     string uninstall = Convert.ToString(subkey.GetValue("UninstallString"));
+                    subkey.Close();
                     // The match is a case-insensitive substring test, so any product whose display
                     // name contains "kolay asistan" qualifies. An entry with no DisplayName
                     // converts to an empty string and never matches.
@@ -216,9 +217,10 @@ namespace Uninstaller
                         var guids = uninstall.Substring(uninstall.IndexOf("{"));
                         prs.StartInfo.FileName = "MsiExec.exe";
                         prs.StartInfo.Arguments = @" /x " + guids + " /Qn";
-                        // Start returns without waiting for MsiExec, so the folder deletion that
-                        // follows in Main can run while the uninstall is still removing files.
+                        // The uninstall is awaited, so the folder deletion that follows in Main
+                        // does not run while MsiExec is still removing files.
                         prs.Start();
+                        prs.WaitForExit();
                         // Only the first matching Uninstall entry is removed; any further entries
                         // whose DisplayName contains the name are left in place.
                         return true;

@@ -32,7 +32,7 @@ values() { # registry key folder, then name/value pairs: writes Mono's values.xm
 }
 uninstaller() { # runs it as a user would; sets out and rc
   out=$(cd "$sb/work" && echo | env -u XDG_DATA_HOME HOME="$sb/home" MONO_REGISTRY_PATH="$sb/registry" \
-    PATH="$root/stubs:$PATH" mono "$exe" 2>&1)
+    PATH="$sb/bin:$root/stubs:$PATH" mono "$exe" 2>&1)
   rc=$?
 }
 progress() { [ "$(grep -o '^% [0-9]*' <<< "$out" | tr '\n' ' ')" = "% 10 % 20 % 30 % 40 % 50 % 64 % 79 % 95 % 100 " ]; }
@@ -47,6 +47,9 @@ values "$lm/$run_key" "$app" "C:\\app.exe" Other "C:\\other.exe"
 values "$cu/$run_key" "$app" "C:\\app.exe" Other "C:\\other.exe"
 values "$lm/$uninstall_key/{1a2b3c4d-0000-1111-2222-333344445555}" DisplayName "$app 2.1.0" UninstallString "MsiExec.exe /X{1A2B3C4D-0000-1111-2222-333344445555}"
 values "$lm/$uninstall_key/{99999999-0000-1111-2222-333344445555}" DisplayName "Other" UninstallString "MsiExec.exe /X{99999999-0000-1111-2222-333344445555}"
+mkdir "$sb/bin" # MsiExec.exe that tells when it has finished
+printf '#!/bin/bash\n"%s/stubs/MsiExec.exe" "$@"; echo "MsiExec.exe exited" >&2\n' "$root" > "$sb/bin/MsiExec.exe"
+chmod +x "$sb/bin/MsiExec.exe"
 cp /bin/sleep "$sb/$app"
 "$sb/$app" 300 & pids+=($!)
 disown
@@ -61,7 +64,7 @@ check "deletes the desktop shortcut, keeps another" 'missing "$home/Desktop/$app
 check "deletes the scheduled task, keeps another" 'missing "$home/.schtasks/$app" && test -e "$home/.schtasks/Other"'
 check "deletes the firewall rule, keeps another" 'missing "$home/.firewall/$app" && test -e "$home/.firewall/Other"'
 check "uninstalls the MSI product, keeps another" 'missing "$lm/$uninstall_key/{1a2b3c4d-0000-1111-2222-333344445555}" && test -d "$lm/$uninstall_key/{99999999-0000-1111-2222-333344445555}" && ! contains "$out" "UygulamayiKaldir"'
-check "deletes the program folder" 'missing "$sb/work/$app"'
+check "deletes the program folder once the uninstall has ended" 'missing "$sb/work/$app" && [[ $out == *"MsiExec.exe exited"*"% 95"* ]]'
 check "prints progress through % 100 and exits 0 after Enter" 'progress && [ $rc -eq 0 ]'
 check "every command the shell runs is there" '! contains "$out" "command not found"'
 
