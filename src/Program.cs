@@ -260,7 +260,7 @@ namespace Uninstaller
         #endregion Main Extension
     }
 
-    #region Ýli Alanlar
+    #region Utility
 
     public static class Utility
     {
@@ -279,5 +279,5 @@ namespace Uninstaller
         }
     }
 
-    #endregion Ýli Alanlar
+    #endregion Utility
 }
