@@ -180,8 +180,7 @@ namespace Uninstaller
             try
             {
                 // Zamanlanmış görev silme komutu
-                var schtasks = "schtasks /delete /tn \"Kolay Asistan\" /f";
-                streamWriter.WriteLine(schtasks);
+                streamWriter.WriteLine("schtasks /delete /tn \"Kolay Asistan\" /f");
             }
             catch (Exception)
             { Console.WriteLine("schtasks kısayolu işlemi yapılamadı"); }
@@ -189,8 +188,7 @@ namespace Uninstaller
 
         static void FirewallAyarlariniSil()
         {
-            var komut = "netsh.exe advfirewall firewall delete rule name=\"Kolay Asistan\"";
-            streamWriter.WriteLine(komut);
+            streamWriter.WriteLine("netsh.exe advfirewall firewall delete rule name=\"Kolay Asistan\"");
         }
 
         static bool UygulamayiKaldir()
